@@ -1,0 +1,35 @@
+using System;
+using System.Reflection;
+using System.Reflection.Emit;
+
+namespace CSharp
+{
+    class Program
+    {
+        string s = "abc";
+        public void F()
+        {
+            int i = 5;
+            int j = 7;
+            Console.WriteLine(i + j);
+            Console.WriteLine(s);
+        }
+
+        static void Main(string[] args)
+        {
+            // p is never read, so F only shows up in the printed output.
+            Program p = new Program();
+            // The path is fixed. LoadFile throws if the file is missing.
+            Assembly a = Assembly.LoadFile(@"C:\temp\disassembly\SampleProvider\bin\Debug\SampleProvider.dll");
+            foreach (Module m in a.GetModules())
+                foreach (Type t in m.GetTypes())
+                    if (t.IsClass && !t.IsAbstract)
+                        foreach (MethodInfo mi in t.GetMethods())
+                        {
+                            ILReader reader = new ILReader(mi);
+                            Console.WriteLine(reader);
+                        }
+            Console.ReadLine();
+        }
+    }
+}
