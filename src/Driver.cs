@@ -94,18 +94,23 @@ namespace CSharp
     }
 
     /// <summary>
-    /// The domain is unloaded when this driver is finalized. CannotUnloadAppDomainException is
-    /// caught because an exception thrown from a finalizer would end the process.
+    /// The domain is unloaded when this driver is finalized, on a pool thread: Mono's finalizer
+    /// thread has no remoting context to unload from, and at exit it waits on the unload until its
+    /// shutdown timeout. CannotUnloadAppDomainException is caught because an exception thrown there
+    /// would end the process.
     /// </summary>
     ~Driver()
     {
-      try
+      System.Threading.ThreadPool.QueueUserWorkItem(state =>
       {
-        AppDomain.Unload(domain);
-      }
-      catch (CannotUnloadAppDomainException)
-      {
-      }
+        try
+        {
+          AppDomain.Unload(domain);
+        }
+        catch (CannotUnloadAppDomainException)
+        {
+        }
+      });
     }
 
     private static Driver driver;
@@ -270,23 +275,24 @@ namespace CSharp
     public Boolean MethodIsPublic(int methodIndex) { return this.PerformDelegation<Boolean>("MethodIsPublic", methodIndex); }
     public int ArrayGetElement(int arrayClsIndex) { return this.PerformDelegation<int>("ArrayGetElement", arrayClsIndex); }
     public int MethodGetHeaderSize(int methodIndex) { return this.PerformDelegation<int>("MethodGetHeaderSize", methodIndex); }
-    public Common.ExceptionEntry[] MethodGetHandlers(int methodIndex)
+    public ExceptionEntry[] MethodGetHandlers(int methodIndex)
     {
       // The handler objects come from the implementation's domain as untyped proxies. Their fields
-      // are read by property name through reflection and copied into local entries. A renamed or
+      // are read by property name through reflection and copied into local entries. The getters
+      // are invoked: Mono's GetValue reads the proxy itself, not the object behind it. A renamed or
       // missing property causes a NullReferenceException here.
       object[] proxies = this.PerformDelegation<object[]>("MethodGetHandlers", methodIndex);
-      Common.ExceptionEntry[] results = new Common.ExceptionEntry[proxies.Length];
+      ExceptionEntry[] results = new ExceptionEntry[proxies.Length];
       for (int i = 0; i<proxies.Length; i++)
       {
         Type t = proxies[i].GetType();
-        results[i] = new Common.ExceptionEntry((String)t.GetProperty("HandlerKind").GetValue(proxies[i], null),
-                                        (int)t.GetProperty("CatchTypeToken").GetValue(proxies[i], null), 
-                                        (int)t.GetProperty("TryStart").GetValue(proxies[i], null),
-                                        (int)t.GetProperty("TryLength").GetValue(proxies[i], null),
-                                        (int)t.GetProperty("FilterStart").GetValue(proxies[i], null),
-                                        (int)t.GetProperty("HandlerStart").GetValue(proxies[i], null),
-                                        (int)t.GetProperty("HandlerLength").GetValue(proxies[i], null));
+        results[i] = new ExceptionEntry((String)t.GetProperty("HandlerKind").GetGetMethod().Invoke(proxies[i], null),
+                                        (int)t.GetProperty("CatchTypeToken").GetGetMethod().Invoke(proxies[i], null), 
+                                        (int)t.GetProperty("TryStart").GetGetMethod().Invoke(proxies[i], null),
+                                        (int)t.GetProperty("TryLength").GetGetMethod().Invoke(proxies[i], null),
+                                        (int)t.GetProperty("FilterStart").GetGetMethod().Invoke(proxies[i], null),
+                                        (int)t.GetProperty("HandlerStart").GetGetMethod().Invoke(proxies[i], null),
+                                        (int)t.GetProperty("HandlerLength").GetGetMethod().Invoke(proxies[i], null));
       }
       return results;
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -19,8 +20,9 @@ namespace CSharp
         {
             // p is never read, so F only shows up in the printed output.
             Program p = new Program();
-            // The path is fixed. LoadFile throws if the file is missing.
-            Assembly a = Assembly.LoadFile(@"C:\temp\disassembly\SampleProvider\bin\Debug\SampleProvider.dll");
+            // The first argument names the assembly, made absolute as LoadFile needs; with none the
+            // fixed path is used. LoadFile throws if the file is missing.
+            Assembly a = Assembly.LoadFile(args.Length > 0 ? Path.GetFullPath(args[0]) : @"C:\temp\disassembly\SampleProvider\bin\Debug\SampleProvider.dll");
             foreach (Module m in a.GetModules())
                 foreach (Type t in m.GetTypes())
                     if (t.IsClass && !t.IsAbstract)
