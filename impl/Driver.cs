@@ -57,10 +57,10 @@ namespace CSharpImpl
     private readonly Table<Type> classes = new Table<Type>();
     private readonly Table<MethodBase> methods = new Table<MethodBase>();
     private readonly Table<FieldInfo> fields = new Table<FieldInfo>();
-    private readonly Table<CustomAttributeData> attributes = new Table<CustomAttributeData>();
+    private readonly List<CustomAttributeData> attributes = new List<CustomAttributeData>();
 
-    // CustomAttributeData objects are new on every read, so each place's attributes are kept to
-    // keep their handles.
+    // CustomAttributeData objects are new on every read, so each place's attributes are numbered
+    // once and their handles kept.
     private readonly Dictionary<Object, int[]> attributesOf = new Dictionary<Object, int[]>();
     private readonly Dictionary<int, String[]> sourceFiles = new Dictionary<int, String[]>();
     private readonly Dictionary<int, Dictionary<Range, LineInfo>> lines = new Dictionary<int, Dictionary<Range, LineInfo>>();
@@ -332,7 +332,11 @@ namespace CSharpImpl
       int[] handles;
       if (!this.attributesOf.TryGetValue(place, out handles))
       {
-        handles = this.attributes.All(read());
+        handles = read().Select(attribute =>
+        {
+          this.attributes.Add(attribute);
+          return this.attributes.Count - 1;
+        }).ToArray();
         this.attributesOf.Add(place, handles);
       }
       return handles;

@@ -2,6 +2,9 @@ using System;
 using System.Linq;
 using Xunit;
 
+// The tests share Driver.GetDriver(), which takes one call at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CSharp.Tests
 {
   /// <summary>
