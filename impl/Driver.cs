@@ -68,6 +68,14 @@ namespace CSharpImpl
     // Only a cache: ClearCaches empties it, and bodies are read again when asked for.
     private readonly Dictionary<int, MethodBody> bodies = new Dictionary<int, MethodBody>();
 
+    /// <summary>
+    /// No lease: the handles are kept for the life of the domain, however long the caller is idle.
+    /// </summary>
+    public override object InitializeLifetimeService()
+    {
+      return null;
+    }
+
     public void ClearCaches()
     {
       this.bodies.Clear();
