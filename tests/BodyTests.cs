@@ -11,8 +11,7 @@ namespace CSharp.Tests
   {
     private static int Token(MethodBase method, OpCode opcode, String property)
     {
-      ILInstruction instruction = new ILReader(method).First(i => i.Opcode == opcode);
-      return (int)instruction.GetType().GetProperty(property).GetValue(instruction, null);
+      return (int)DisassemblerTests.Operand(new ILReader(method).First(i => i.Opcode == opcode), property);
     }
 
     [Fact]

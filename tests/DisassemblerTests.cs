@@ -39,7 +39,7 @@ namespace CSharp.Tests
       Assert.Contains(".method public hidebysig instance Boolean ClassIsArray(Int32 clsIndex) cil managed", text);
     }
 
-    private static object Operand(ILInstruction instruction, String property)
+    internal static object Operand(ILInstruction instruction, String property)
     {
       return instruction.GetType().GetProperty(property).GetValue(instruction, null);
     }
