@@ -67,9 +67,8 @@ namespace CSharp
             sb.Append(enclosingMethod.IsPrivate ? "private " : "public ");
             sb.Append(enclosingMethod.IsHideBySig ? "hidebysig " : "");
             sb.Append(enclosingMethod.IsStatic ? "static " : "instance ");
-            // The cast throws InvalidCastException for a ConstructorInfo, so ToString works only
-            // for ordinary methods.
-            sb.Append(((MethodInfo)enclosingMethod).ReturnType.Name);
+            // A constructor has no return type, and prints as Void.
+            sb.Append((enclosingMethod is MethodInfo ? ((MethodInfo)enclosingMethod).ReturnType : typeof(void)).Name);
             sb.Append(' ');
             sb.Append(enclosingMethod.Name);
             sb.Append('(');
@@ -328,9 +327,12 @@ namespace CSharp
             : base(enclosingMethod, opcode, offset)
         {
             this.fieldToken = fieldToken;
-            // Resolution runs eagerly in the constructor. A token the module cannot resolve throws
-            // here and stops decoding of the whole method.
-            this.field = enclosingMethod.Module.ResolveField(fieldToken);
+            // Resolution runs eagerly in the constructor, with the generic arguments of the class
+            // and the method, so a field of a generic class resolves. A token the module cannot
+            // resolve throws here and stops decoding of the whole method.
+            this.field = enclosingMethod.Module.ResolveField(fieldToken,
+                enclosingMethod.DeclaringType == null ? null : enclosingMethod.DeclaringType.GetGenericArguments(),
+                enclosingMethod.IsGenericMethod ? enclosingMethod.GetGenericArguments() : null);
         }
 
         public override string ToString()

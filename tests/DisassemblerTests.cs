@@ -59,6 +59,10 @@ namespace CSharp.Tests
       Assert.True(code.Zip(code.Skip(1), (a, b) => a.Offset < b.Offset).All(x => x));
       Assert.Equal(OpCodes.Ret, code.Last().Opcode);
       Assert.StartsWith(".method public hidebysig static Int64 Operands(Int32 k) cil managed", new ILReader(method).ToString());
+      // A constructor of a generic class that stores one of the class's own fields.
+      String constructor = new ILReader(typeof(Sample<>).GetConstructors()[0]).ToString();
+      Assert.StartsWith(".method public hidebysig instance Void .ctor(T item) cil managed", constructor);
+      Assert.Contains("] stfld\tT item", constructor);
     }
   }
 }
