@@ -188,9 +188,7 @@ namespace CSharp
                     return new InlineIInstruction(enclosingMethod, code, offset, int32);
                 case OperandType.InlineI8:
                     long int64 = ReadInt64();
-                    // An 8-byte integer operand (ldc.i8) is stored in ShortInlineI8Instruction,
-                    // despite the "Short" in the name.
-                    return new ShortInlineI8Instruction(enclosingMethod, code, offset, int64);
+                    return new InlineI8Instruction(enclosingMethod, code, offset, int64);
                 case OperandType.ShortInlineR:
                     var float32 = ReadSingle();
                     return new ShortInlineRInstruction(enclosingMethod, code, offset, float32);

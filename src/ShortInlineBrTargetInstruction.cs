@@ -24,12 +24,12 @@ namespace CSharp
         }
     }
 
-    class ShortInlineI8Instruction : ILInstruction
+    class InlineI8Instruction : ILInstruction
     {
         private readonly Int64 operand;
         public Int64 Operand { get { return operand; } }
 
-        public ShortInlineI8Instruction(System.Reflection.MethodBase enclosingMethod, System.Reflection.Emit.OpCode opcode, int offset, Int64 operand)
+        public InlineI8Instruction(System.Reflection.MethodBase enclosingMethod, System.Reflection.Emit.OpCode opcode, int offset, Int64 operand)
             : base(enclosingMethod, opcode, offset)
         {
             this.operand = operand;
