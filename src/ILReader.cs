@@ -25,19 +25,19 @@ namespace CSharp
             twoByteOpCodes = new OpCode[0x100]; // 256
             foreach (FieldInfo fi in typeof(OpCodes).GetFields(BindingFlags.Static | BindingFlags.Public))
             {
-                OpCode Op = (OpCode)fi.GetValue(null);
+                OpCode op = (OpCode)fi.GetValue(null);
                 // OpCode.Value is a short, so two-byte codes are negative. Casting to ushort turns
                 // 0xFE01 into 65025, which makes the range tests below work.
-                ushort value = (ushort)Op.Value;
+                ushort value = (ushort)op.Value;
                 if (value < 0x100)
                 {
-                    oneByteOpCodes[value] = Op;
+                    oneByteOpCodes[value] = op;
                 }
                 else if ((value & 0xff00) == 0xfe00)
                 {
                     // Two-byte opcodes all start with the 0xFE prefix. Only the second byte is
                     // kept as the index, which matches how Next reads them.
-                    twoByteOpCodes[value & 0xff] = Op;
+                    twoByteOpCodes[value & 0xff] = op;
                 }
             }
         }
@@ -85,13 +85,13 @@ namespace CSharp
             sb.Append(' ');
 
             // method body header
-            var ii = enclosingMethod.GetMethodImplementationFlags();
+            var implFlags = enclosingMethod.GetMethodImplementationFlags();
             sb.Append("cil ");
             sb.Append("managed ");
 
             // Native is a bit in the implementation flags. "cil managed" is always printed,
             // whatever the flags say.
-            if ((ii & MethodImplAttributes.Native) == MethodImplAttributes.Native)
+            if ((implFlags & MethodImplAttributes.Native) == MethodImplAttributes.Native)
                 sb.Append("native ");
 
             sb.Append(Environment.NewLine);
