@@ -18,8 +18,6 @@ namespace CSharp
 
         static void Main(string[] args)
         {
-            // p is never read, so F only shows up in the printed output.
-            Program p = new Program();
             // The first argument names the assembly, made absolute as LoadFile needs; with none the
             // fixed path is used. LoadFile throws if the file is missing.
             Assembly a = Assembly.LoadFile(args.Length > 0 ? Path.GetFullPath(args[0]) : @"C:\temp\disassembly\SampleProvider\bin\Debug\SampleProvider.dll");
